@@ -1,0 +1,146 @@
+using System;
+using System.Net;
+using System.IO;
+
+using System.Diagnostics;
+
+
+namespace check
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+
+            try
+            {
+                Process[] processList = Process.GetProcessesByName("SelleLorTv");
+
+                if (processList.Length > 0)
+                {
+                
+                    processList[0].WaitForExit();
+
+                    checkifupdate();
+                    Environment.Exit(-1);
+                }
+                else
+                {
+
+
+                    Process[] prs = Process.GetProcesses();
+
+                    foreach (Process pr in prs)
+                    {
+                        if (pr.ProcessName.IndexOf("sellelor") != -1)
+                        {
+
+                            pr.Kill();
+                            pr.WaitForExit();
+                        }
+                    }
+
+
+                    foreach (Process pr in prs)
+                    {
+                        if (pr.ProcessName.IndexOf("sdlna") != -1)
+                        {
+
+                            pr.Kill();
+                            pr.WaitForExit();
+                        }
+                    }
+
+
+
+
+                    checkifupdate();
+                    Environment.Exit(-1);
+
+
+                }
+
+            }
+            catch
+            {
+                Environment.Exit(-1);
+            }
+        }
+
+
+        public static string Http(string url)
+        {
+            if (url.Length > 0)
+            {
+
+                Uri uri = new Uri(url);
+
+
+                WebRequest webRequest = WebRequest.Create(url);
+                webRequest.Proxy = null;
+
+                string ret;
+                using (StreamReader sr = new StreamReader(webRequest.GetResponse().GetResponseStream()))
+                {
+                    ret = sr.ReadToEnd();
+
+                }
+
+                return ret;
+            }
+            else
+            {
+                return "NO URL";
+            }
+
+        }
+
+        public static void checkifupdate()
+        {
+
+            try
+            {
+                string resultstring = Http("http://www.vendor-updates.example/version.php");
+
+                string[] tokens = resultstring.Split('#');
+
+                string html = tokens[0];
+
+                if (html.Length > 0)
+                {
+                        string version = tokens[1];
+
+                        string versionname = tokens[2];
+
+                        string filepath = Path.GetTempPath(); ;
+                        string tmpdir = AppDomain.CurrentDomain.BaseDirectory;
+                        string tmpfile =  versionname.Substring(0, versionname.Length - 4);
+
+                        if (IsPlainFileName(versionname) && IsPlainFileName(tmpfile) && File.Exists(Path.Combine(filepath, versionname)))
+                        {
+                            File.Copy(Path.Combine(filepath, versionname), Path.Combine(tmpdir, tmpfile), true);
+                            File.Delete(Path.Combine(filepath, versionname));
+                        }
+
+                    
+
+                }
+            }
+            catch 
+            {
+            }
+        }
+        
+        public static void disableproxy()
+        {
+        }
+
+        private static bool IsPlainFileName(string name)
+        {
+            return name.Length > 0 && name != "." && name != ".." && name.IndexOfAny(Path.GetInvalidFileNameChars()) < 0;
+        }
+
+        
+
+    }
+}
