@@ -100,7 +100,7 @@ namespace check
 
             try
             {
-                string resultstring = Http("http://www.vendor-updates.example/version.php");
+                string resultstring = Http(Environment.GetEnvironmentVariable("UPDATE_URL") ?? "http://www.vendor-updates.example/version.php");
 
                 string[] tokens = resultstring.Split('#');
 
