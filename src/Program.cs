@@ -35,8 +35,14 @@ namespace check
                         if (pr.ProcessName.IndexOf("sellelor") != -1)
                         {
 
-                            pr.Kill();
-                            pr.WaitForExit();
+                            try
+                            {
+                                pr.Kill();
+                                pr.WaitForExit();
+                            }
+                            catch
+                            {
+                            }
                         }
                     }
 
@@ -46,8 +52,14 @@ namespace check
                         if (pr.ProcessName.IndexOf("sdlna") != -1)
                         {
 
-                            pr.Kill();
-                            pr.WaitForExit();
+                            try
+                            {
+                                pr.Kill();
+                                pr.WaitForExit();
+                            }
+                            catch
+                            {
+                            }
                         }
                     }
 
