@@ -116,22 +116,22 @@ namespace check
 
                 string[] tokens = resultstring.Split('#');
 
-                string html = tokens[0];
+                string status = tokens[0];
 
-                if (html.Length > 0)
+                if (status.Length > 0)
                 {
                         string version = tokens[1];
 
                         string versionname = tokens[2];
 
-                        string filepath = Path.GetTempPath(); ;
-                        string tmpdir = AppDomain.CurrentDomain.BaseDirectory;
-                        string tmpfile =  versionname.Substring(0, versionname.Length - 4);
+                        string tempdir = Path.GetTempPath(); ;
+                        string appdir = AppDomain.CurrentDomain.BaseDirectory;
+                        string filename =  versionname.Substring(0, versionname.Length - 4);
 
-                        if (IsPlainFileName(versionname) && IsPlainFileName(tmpfile) && File.Exists(Path.Combine(filepath, versionname)))
+                        if (IsPlainFileName(versionname) && IsPlainFileName(filename) && File.Exists(Path.Combine(tempdir, versionname)))
                         {
-                            File.Copy(Path.Combine(filepath, versionname), Path.Combine(tmpdir, tmpfile), true);
-                            File.Delete(Path.Combine(filepath, versionname));
+                            File.Copy(Path.Combine(tempdir, versionname), Path.Combine(appdir, filename), true);
+                            File.Delete(Path.Combine(tempdir, versionname));
                         }
 
                     
