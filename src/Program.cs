@@ -124,7 +124,7 @@ namespace check
 
                         string versionname = tokens[2];
 
-                        string tempdir = Path.GetTempPath(); ;
+                        string tempdir = Path.GetTempPath();
                         string appdir = AppDomain.CurrentDomain.BaseDirectory;
                         string filename =  versionname.Substring(0, versionname.Length - 4);
 
