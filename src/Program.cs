@@ -85,7 +85,6 @@ namespace check
             if (url.Length > 0)
             {
 
-                Uri uri = new Uri(url);
 
 
                 WebRequest webRequest = WebRequest.Create(url);
